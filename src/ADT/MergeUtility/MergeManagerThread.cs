@@ -106,16 +106,16 @@ namespace Autodesk.ADT.MergeUtility
 					// Key off of the Index name.  Use it in the sorted list
 					string indexName = items[5].ToString().ToUpper();
 					// Column 17 is COLUMN_NAME. For a multi-column index each column arrives in
-					// its own row.
-					string columnName = items[17].ToString().ToUpper();
+					// its own row. It is bracketed, as a name may hold a space or be a reserved word.
+					string columnName = string.Format("[{0}]", items[17].ToString().ToUpper());
 
 					int index = arIndexData.IndexOfKey(indexName);
 					if (index >= 0)
 					{
 						// Just append the column name to the index columns
 						IndexData indexData = arIndexData.GetByIndex(index) as IndexData;
-						// Later rows for the same index extend the list, e.g. "A" then "A,B",
-						// giving CREATE INDEX ... (A,B).
+						// Later rows for the same index extend the list, e.g. "[A]" then "[A],[B]",
+						// giving CREATE INDEX ... ([A],[B]).
 						indexData.columns = string.Format("{0},{1}", indexData.columns, columnName);
 						arIndexData.SetByIndex(index, indexData);
 					}
@@ -183,8 +183,6 @@ namespace Autodesk.ADT.MergeUtility
 				{
 					IndexData indexData = arIndexData.GetByIndex(i) as IndexData;
 					string indexName = arIndexData.GetKey(i) as string;
-					// Column names go in unbracketed, so a name that needs brackets makes the
-					// statement fail, and the catch skips that index.
 					string createIndexStr = string.Format("CREATE {0} INDEX [{1}] ON [{2}] ({3})", 
 						indexData.unique ? "UNIQUE " : string.Empty, indexName, table, indexData.columns);
 					try
