@@ -364,6 +364,12 @@ namespace Autodesk.ADT.MergeUtility
         /// </summary>
         internal void PrintMessage(string message)
         {
+            // The merge thread calls this: the text box is touched only on the thread that made it.
+            if (InvokeRequired)
+            {
+                Invoke(new ThreadMessageDelegate(PrintMessage), message);
+                return;
+            }
             textBoxOutput.AppendText(message);
         }
 
@@ -372,6 +378,11 @@ namespace Autodesk.ADT.MergeUtility
         /// </summary>
         private void MergeDone()
         {
+            if (InvokeRequired)
+            {
+                Invoke(new ThreadMergeEndDelegate(MergeDone));
+                return;
+            }
             buttonCancel.Enabled = false;
             buttonStart.Enabled = true;  
             buttonOK.Enabled = true;
