@@ -10,6 +10,8 @@ namespace Autodesk.ADT.MergeUtility.Tests
 
 	public class FormTests
 	{
+		private static readonly string[] ButtonsOffDuringMerge = { "buttonStart", "buttonOK", "buttonBrowseUSerDBFile", "buttonBrowseTargetDBFile" };
+
 		[Fact]
 		public void WindowStartsWithItsResourcesApplied()
 		{
@@ -90,7 +92,7 @@ namespace Autodesk.ADT.MergeUtility.Tests
 				worker.Start();
 				Helpers.Set(form, "workerThread", worker);
 				Helpers.Get<TextBox>(form, "textBoxOutput").Text = Helpers.Text("LogMsgCreatingNewTables");
-				foreach (string button in new[] { "buttonStart", "buttonOK", "buttonBrowseUSerDBFile", "buttonBrowseTargetDBFile" })
+				foreach (string button in ButtonsOffDuringMerge)
 					Helpers.Get<Button>(form, button).Enabled = false;
 				Helpers.Get<Button>(form, "buttonCancel").Enabled = true;
 
@@ -104,7 +106,7 @@ namespace Autodesk.ADT.MergeUtility.Tests
 
 		private static void AssertButtonsRestored(MergeUtilityMainForm form)
 		{
-			foreach (string button in new[] { "buttonStart", "buttonOK", "buttonBrowseUSerDBFile", "buttonBrowseTargetDBFile" })
+			foreach (string button in ButtonsOffDuringMerge)
 				Assert.True(Helpers.Get<Button>(form, button).Enabled, button);
 			Assert.False(Helpers.Get<Button>(form, "buttonCancel").Enabled);
 			Assert.Null(Helpers.Get<Thread>(form, "workerThread"));
