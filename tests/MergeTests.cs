@@ -83,8 +83,13 @@ namespace Autodesk.ADT.MergeUtility.Tests
 			id.Unique = true;
 			id.AllowDBNull = false;
 			table.Columns.Add("When", typeof(DateTime));
+			table.Columns.Add("Count", typeof(long));
+			table.Columns.Add("Key", typeof(Guid));
+			table.Columns.Add("Data", typeof(byte[]));
+			table.Columns.Add("Any", typeof(object));
 
-			Assert.Equal("CREATE TABLE [T] ( [Name] TEXT (50)  , [Note] MEMO  , [ID] INT UNIQUE NOT NULL)", DBUtilityClass.GenerateCreateTableStatement(table));
+			Assert.Equal("CREATE TABLE [T] ( [Name] TEXT (50)  , [Note] MEMO  , [ID] INT UNIQUE NOT NULL, [When] DATETIME  , [Count] LONG  , [Key] GUID  , [Data] OLEOBJECT  )",
+				DBUtilityClass.GenerateCreateTableStatement(table));
 		}
 	}
 }

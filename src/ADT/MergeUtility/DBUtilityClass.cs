@@ -42,6 +42,15 @@ namespace Autodesk.ADT.MergeUtility
 				strType = "BYTE";
 			else if (columnType == System.Type.GetType("System.Decimal"))
 				strType = "DECIMAL";
+			else if (columnType == System.Type.GetType("System.DateTime"))
+				strType = "DATETIME";
+			// LONG is Jet's long integer, the widest integer type that it has.
+			else if (columnType == System.Type.GetType("System.Int64"))
+				strType = "LONG";
+			else if (columnType == System.Type.GetType("System.Guid"))
+				strType = "GUID";
+			else if (columnType == System.Type.GetType("System.Byte[]"))
+				strType = "OLEOBJECT";
 			else
 				return string.Empty;
 
