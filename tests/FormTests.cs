@@ -65,10 +65,16 @@ namespace Autodesk.ADT.MergeUtility.Tests
 			using (MergeUtilityMainForm form = new MergeUtilityMainForm())
 			{
 				form.Show();
-				Helpers.Set(form, "sourceDatabasePath", Helpers.Database(folder, "source.mdb", string.Format(Helpers.Source, "Keynote")));
+				Button start = Helpers.Get<Button>(form, "buttonStart");
+				// A source moved away after it was picked: Start says why and stays usable.
+				Helpers.Set(form, "sourceDatabasePath", Path.Combine(folder, "moved.mdb"));
 				Helpers.Set(form, "targetDatabasePath", Helpers.Database(folder, "target.mdb", string.Format(Helpers.Target, "Keynote")));
 				Helpers.Call(form, "SetStartButtonState");
-				Helpers.Get<Button>(form, "buttonStart").PerformClick();
+				Assert.Single(Helpers.MessagesShownBy(start.PerformClick));
+				Assert.True(start.Enabled);
+
+				Helpers.Set(form, "sourceDatabasePath", Helpers.Database(folder, "source.mdb", string.Format(Helpers.Source, "Keynote")));
+				start.PerformClick();
 				Assert.True(Helpers.Get<Button>(form, "buttonCancel").Enabled);
 
 				// The worker hands its calls to this thread, so messages are pumped until it ends.

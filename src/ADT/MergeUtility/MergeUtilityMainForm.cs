@@ -84,8 +84,7 @@ namespace Autodesk.ADT.MergeUtility
             try
             {
                 // Both files are opened before any type check. Open throws for a missing or locked
-                // file, and the catch below ends the click with Start still disabled until a
-                // browse button recomputes its state.
+                // file, and the catch below closes what was opened, shows why and recomputes Start.
                 sourceDbConnection = ConnectToDB(this.sourceDatabasePath);
                 targetDbConnection = ConnectToDB(this.targetDatabasePath);
 
@@ -117,8 +116,18 @@ namespace Autodesk.ADT.MergeUtility
                 // whenever Cancel can be clicked.
                 buttonCancel.Enabled = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (sourceDbConnection != null)
+                {
+                    sourceDbConnection.Close();
+                }
+                if (targetDbConnection != null)
+                {
+                    targetDbConnection.Close();
+                }
+                MessageBox.Show(this, ex.Message);
+                SetStartButtonState();
                 return;
             }
         }
@@ -310,11 +319,13 @@ namespace Autodesk.ADT.MergeUtility
             }
 
             string targetDbType = GetDatabaseType(targetDbConnection);
-            // GetDatabaseType has already closed the target connection on this path.
+            // GetDatabaseType has already closed the target connection on this path; the source
+            // read succeeded, so the source is still open and is closed here.
             if (targetDbType == null)
             {
                 StringResourceManager strmanager = new StringResourceManager();
                 MessageBox.Show(parentWindow, strmanager.GetString("ErrMsgCannotGetTargetDbType"));
+                sourceDbConnection.Close();
                 return false;
             }
 
