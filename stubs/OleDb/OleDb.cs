@@ -98,15 +98,17 @@ namespace System.Data.OleDb
 			foreach (string column in columns.Split(' '))
 				table.Columns.Add(column, column == "PRIMARY_KEY" || column == "UNIQUE" ? typeof(bool) : typeof(object));
 
-			SqliteCommand command = new SqliteCommand(sql, connection);
-			command.Parameters.AddWithValue("@type", type ?? DBNull.Value);
-			using (SqliteDataReader reader = command.ExecuteReader())
+			using (SqliteCommand command = new SqliteCommand(sql, connection))
 			{
-				while (reader.Read())
+				command.Parameters.AddWithValue("@type", type ?? DBNull.Value);
+				using (SqliteDataReader reader = command.ExecuteReader())
 				{
-					DataRow row = table.Rows.Add();
-					for (int i = 0; i < reader.FieldCount; i++)
-						row[reader.GetName(i)] = reader.GetValue(i);
+					while (reader.Read())
+					{
+						DataRow row = table.Rows.Add();
+						for (int i = 0; i < reader.FieldCount; i++)
+							row[reader.GetName(i)] = reader.GetValue(i);
+					}
 				}
 			}
 			return table;
@@ -124,9 +126,11 @@ namespace System.Data.OleDb
 				// A name that is no file, such as a table, is left to the statement.
 				if (attached.Contains(file) || !File.Exists(file))
 					continue;
-				SqliteCommand attach = new SqliteCommand("ATTACH DATABASE @file AS @file", connection);
-				attach.Parameters.AddWithValue("@file", file);
-				attach.ExecuteNonQuery();
+				using (SqliteCommand attach = new SqliteCommand("ATTACH DATABASE @file AS @file", connection))
+				{
+					attach.Parameters.AddWithValue("@file", file);
+					attach.ExecuteNonQuery();
+				}
 				attached.Add(file);
 			}
 			return new SqliteCommand(sql, connection);
@@ -149,14 +153,18 @@ namespace System.Data.OleDb
 			return connection.Prepare(commandText);
 		}
 
+		// Each statement is disposed once run: SQLite keeps a file open while a statement on it lives,
+		// and Jet's Close releases the file.
 		public int ExecuteNonQuery()
 		{
-			return Prepare().ExecuteNonQuery();
+			using (SqliteCommand command = Prepare())
+				return command.ExecuteNonQuery();
 		}
 
 		public object ExecuteScalar()
 		{
-			return Prepare().ExecuteScalar();
+			using (SqliteCommand command = Prepare())
+				return command.ExecuteScalar();
 		}
 	}
 
@@ -174,9 +182,12 @@ namespace System.Data.OleDb
 
 		public DataTable[] FillSchema(DataSet dataSet, SchemaType schemaType, string srcTable)
 		{
-			SqliteDataAdapter adapter = new SqliteDataAdapter(SelectCommand.Prepare());
-			adapter.AcceptChangesDuringFill = acceptChangesDuringFill;
-			return adapter.FillSchema(dataSet, schemaType, srcTable);
+			using (SqliteCommand command = SelectCommand.Prepare())
+			{
+				SqliteDataAdapter adapter = new SqliteDataAdapter(command);
+				adapter.AcceptChangesDuringFill = acceptChangesDuringFill;
+				return adapter.FillSchema(dataSet, schemaType, srcTable);
+			}
 		}
 	}
 }
