@@ -148,10 +148,10 @@ namespace Autodesk.ADT.MergeUtility
 				ArrayList indexNames = GetTargetTableIndexNames(table);
 				foreach (string indexName in indexNames)
 				{
-					string createIndexStr = string.Format("DROP INDEX [{0}] ON [{1}]", indexName, table);
+					string dropIndexStr = string.Format("DROP INDEX [{0}] ON [{1}]", indexName, table);
 					try
 					{
-						OleDbCommand cmd = new OleDbCommand(createIndexStr, targetDBConnection);
+						OleDbCommand cmd = new OleDbCommand(dropIndexStr, targetDBConnection);
 						cmd.ExecuteNonQuery();
 					}
 					catch (Exception)
