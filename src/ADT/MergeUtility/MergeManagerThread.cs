@@ -269,8 +269,6 @@ namespace Autodesk.ADT.MergeUtility
 
 			foreach (string table in tables)
 			{
-				DataSet ds = new System.Data.DataSet();
-
 				// Copy the existing Rows
 				string copyRowsStr = string.Format("INSERT INTO [{0}] SELECT * FROM [{1}].[{0}]", table, sourceDBConnection.DataSource);
 				OleDbCommand cmd = new OleDbCommand(copyRowsStr, targetDBConnection);
